@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using VdiClient.Core;
@@ -393,8 +394,39 @@ public partial class MainWindow : Window
         Urgent.Start(_broker);
         // При обязательной смене пароля список пока не запрашиваем.
         if (_broker.MustChangePassword) (_resources, _messages) = (new(), new());
-        else (_resources, _messages) = await _broker.ResourcesAsync();
+        else
+        {
+            // Вход уже состоялся: провал списка — не провал входа, о нём скажем после.
+            try { (_resources, _messages) = await _broker.ResourcesAsync(); }
+            catch (BrokerException ex) { _listFailed = ex.Message; }
+        }
         Urgent.Update(_messages);
+    }
+
+    /// <summary>Код из аутентификатора к ожидающему входу: что делать окну кода дальше.</summary>
+    private async Task<CodeResult> SubmitCodeAsync(string code, bool remember)
+    {
+        if (_broker is null || _challenge is null) return new CodeResult(CodeStep.Retry, "Войдите снова.");
+        try
+        {
+            _newDeviceToken = await _broker.CodeAsync(_challenge.Pending, code, remember);
+        }
+        catch (BrokerException ex) when (ex.Status == 401 && ex.Code == "invalid_code")
+        {
+            return new CodeResult(CodeStep.Restart, ex.Message);     // неверный код — ввести заново здесь же
+        }
+        catch (BrokerException ex) when (ex.Status is null)
+        {
+            return new CodeResult(CodeStep.Again, ex.Message);       // сервер недоступен — запрос ещё жив
+        }
+        catch (BrokerException ex)
+        {
+            _challenge = null;                                       // запрос истёк или отклонён — снова вход
+            return new CodeResult(CodeStep.Retry, ex.Message);
+        }
+        _challenge = null;
+        await SignedInAsync();
+        return new CodeResult(CodeStep.Done);
     }
 
     /// <summary>Почему код не понадобится при следующем входе с этого компьютера.</summary>
@@ -538,7 +570,7 @@ public partial class MainWindow : Window
         Page.Children.Clear();
         _restartButtons.Clear();
         Pin(SessionBar());
-        var heading = Ui.Heading("Рабочие места", "Выберите рабочий стол для подключения.", divider: true);
+        var heading = Ui.Heading("Рабочие места", "Выберите рабочий стол для подключения.", compact: true);
         heading.Margin = new Thickness(0, 0, 0, 23);
         Page.Children.Add(heading);
         if (Ui.Notice(_messages, ShowMessages) is { } notice)

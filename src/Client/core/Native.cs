@@ -81,6 +81,10 @@ static partial class Native
     public static partial void ShareOnInsert(nint session,
         [MarshalAs(UnmanagedType.U1)] bool on);
 
+    /// <summary>Путь уходит в ядро строкой UTF-8 с нулём в конце.</summary>
+    public static bool ShareVolume(nint session, string path, bool share)
+        => vdi_session_share_volume(session, System.Text.Encoding.UTF8.GetBytes(path + "\0"), share);
+
     public static string? TakeString(nint text)
     {
         if (text == 0)

@@ -17,6 +17,22 @@ internal sealed class UpdateDialog : FormDialog
     /// Установщик уже запущен: приложение закроется, сеансы ещё живы — главное окно не открывают.
     public bool Launched { get; private set; }
 
+    public UpdateDialog(UpdateOffer offer, bool now)
+        : base("Обновление Pribenex", Ui.Download, Caption(offer), "Обновить", 448)
+    {
+        _offer = offer;
+        _later = (Button)Buttons.Children[0];
+        _later.Content = "Позже";
+        _bar = new ProgressBar { Minimum = 0, Maximum = 1, Height = 6, Margin = new Thickness(0, 18, 0, 0), Visibility = Visibility.Collapsed };
+        _status = Ui.Text("", 12, "Muted", wrap: true).With(t => t.Margin = new Thickness(0, 8, 0, 0));
+        _status.Visibility = Visibility.Collapsed;
+        Fields.Children.Add(_bar);
+        Fields.Children.Add(_status);
+        Closing += Window_Closing;
+        // Сервер требует эту версию — загрузка начинается сразу.
+        if (now) ContentRendered += (_, _) => Submit();
+    }
+
     static string Caption(UpdateOffer offer)
     {
         var (newer, running) = UpdateManifest.Versions(offer, Updater.OwnVersion, Updater.OwnBuild);

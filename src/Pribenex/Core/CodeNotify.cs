@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Threading;
 using VdiClient.Core;
-using VdiClient.Model;
 
 namespace VdiClient;
 

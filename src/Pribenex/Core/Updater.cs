@@ -188,7 +188,7 @@ public static class Updater
                 CheckResponse(response, url);
                 if (response.Content.Headers.ContentLength is { } length && length != offer.Size)
                 {
-                    throw new UpdateException($"размер {length} вместо {offer.Size}", refused: true);
+                    throw new UpdateException($"размер {length} вместо {offer.Size}", corrupt: true);
                 }
                 await using (var stream = await response.Content.ReadAsStreamAsync(cancel))
                 await using (var file = new FileStream(part, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -215,7 +215,7 @@ public static class Updater
                         done += n;
                         if (done > offer.Size)
                         {
-                            throw new UpdateException($"файл больше {offer.Size} байт", refused: true);
+                            throw new UpdateException($"файл больше {offer.Size} байт", corrupt: true);
                         }
                         await file.WriteAsync(buffer.AsMemory(0, n), cancel);
                         progress.Report(done);
@@ -234,7 +234,7 @@ public static class Updater
             if (!UpdateManifest.Matches(handle, offer))
             {
                 handle.Dispose();
-                throw new UpdateException("сумма SHA-256 не сошлась", refused: true);
+                throw new UpdateException("сумма SHA-256 не сошлась", corrupt: true);
             }
 
             Log.Info($"обновление: скачано и проверено {offer.Size} байт");

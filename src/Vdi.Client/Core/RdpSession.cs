@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -61,6 +62,28 @@ public sealed class RdpSession : IDisposable
 
     public int DesktopWidth { get { lock (_lock) return _width; } }
     public int DesktopHeight { get { lock (_lock) return _height; } }
+
+    /// <summary>Запустить сеанс. null — запущен, иначе текст ошибки ядра.</summary>
+    public unsafe string? Start(RdpLaunch launch)
+    {
+        _self = GCHandle.Alloc(this);
+        var callbacks = new Native.Callbacks
+        {
+            Ctx = GCHandle.ToIntPtr(_self),
+            OnFrame = &OnFrame,
+            OnPointer = &OnPointer,
+            OnEvent = &OnEvent,
+            OnRelease = &OnRelease,
+            OnUpdate = &OnUpdate,
+        };
+        // Пароль уходит отдельно, не в JSON конфигурации.
+        var config = JsonSerializer.Serialize(launch with { Password = "" });
+        _handle = Native.vdi_session_start(Encoding.UTF8.GetBytes(config + "\0"),
+            Encoding.UTF8.GetBytes(launch.Password + "\0"), callbacks, out var error);
+        if (_handle != 0) return null;
+        _self.Free();
+        return Native.TakeString(error) ?? "сеанс не запущен";
+    }
 
     /// <summary>Нажатие/отпускание клавиши. extended — расширенный набор (со стрелками и т.п.).</summary>
     public void Scancode(byte code, bool extended, bool pressed)

@@ -221,3 +221,6 @@ public sealed class MonitorChoice : System.IEquatable<MonitorChoice>
         Screen,
     }
 }
+
+/// <summary>A screen as the editor lists it: stable id, readable name, primary flag and desktop position.</summary>
+public sealed record MonitorScreen(string Id, string Name, bool Primary, int X, int Y);
