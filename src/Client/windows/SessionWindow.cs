@@ -39,6 +39,7 @@ internal sealed class SessionWindow : Window
     bool _started;
     bool _ended;
     bool _leaving;
+    bool _closed;
 
     public SessionWindow(RdpLaunch launch, string name, bool fullScreen, string resourceId,
         MonitorLayout? layout, DisplayMonitor? monitor)
@@ -140,6 +141,7 @@ internal sealed class SessionWindow : Window
         };
         Closed += (_, _) =>
         {
+            _closed = true;
             CompositionTarget.Rendering -= Render;
             _resize.Stop();
             _session.Dispose();
@@ -156,7 +158,7 @@ internal sealed class SessionWindow : Window
 
     void Start()
     {
-        var (width, height, scale) = _box is { } box
+        var (width, height, scale) = _fullScreen && _box is { } box
             ? (box.Width, box.Height, _boxDpi * 100 / 96)
             : ClientSize();
         var error = _session.Start(_launch with { Width = width, Height = height, Scale = scale });
@@ -168,11 +170,12 @@ internal sealed class SessionWindow : Window
         SupportInfo.LastError = error;
         MessageBox.Show(this, error, "Не удалось подключиться", MessageBoxButton.OK, MessageBoxImage.Warning);
         _leaving = true;
-        Close();
+        Dispatcher.BeginInvoke(Close);
     }
 
     void OnEnded(string? reason)
     {
+        if (_closed) return;
         if (reason is not null && reason.StartsWith(RdpSession.Notice, StringComparison.Ordinal))
         {
             Status(reason[RdpSession.Notice.Length..]);
