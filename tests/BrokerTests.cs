@@ -163,7 +163,10 @@ public class BrokerTests(BrokerFixture fixture) : IClassFixture<BrokerFixture>
     [Fact]
     public async Task SupportTickets()
     {
-        var broker = await SignedInAsync("anna", "anna-pass");
+        // Свой брокер: заявки и их отметки не должны задеть счётчик в других проверках.
+        await using var stub = await StubBroker.StartAsync();
+        var broker = new Broker(stub.Address);
+        Assert.Null(await broker.LoginAsync("anna", "anna-pass", null));
         var first = Assert.Single(await broker.SupportTicketsAsync());
         Assert.True(first.Unread);
         Assert.Equal("ответ Службы поддержки", first.StatusText);
