@@ -406,10 +406,9 @@ public partial class MainWindow : Window
     /// <summary>Код из аутентификатора к ожидающему входу: что делать окну кода дальше.</summary>
     private async Task<CodeResult> SubmitCodeAsync(string code, bool remember)
     {
-        if (_broker is null || _challenge is null) return new CodeResult(CodeStep.Retry, "Войдите снова.");
         try
         {
-            _newDeviceToken = await _broker.CodeAsync(_challenge.Pending, code, remember);
+            _newDeviceToken = await _broker!.CodeAsync(_challenge!.Pending, code, remember);
         }
         catch (BrokerException ex) when (ex.Status == 401 && ex.Code == "invalid_code")
         {
