@@ -58,5 +58,7 @@ public class SessionTests
         Assert.Null(session.Start(Launch()));
         session.Disconnect();
         Assert.Equal([null], ended);
+        // После on_release ядро больше не зовёт колбэки: иначе процесс падает.
+        session.Resize(640, 480, 100);
     }
 }

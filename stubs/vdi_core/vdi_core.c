@@ -190,6 +190,7 @@ EXPORT void vdi_session_resize(session *s, uint16_t width, uint16_t height, uint
 {
     (void)scale;
     join(s);
+    if (s->released) return; /* no callback after on_release */
     s->width = width;
     s->height = height;
     frame(s);
