@@ -35,6 +35,7 @@ public static class Server
                 return Error(400, "Текущий пароль неверен");
             user["password"] = (string?)body["new"];
             user["policy"]!["must_change_password"] = false;
+            state.SignOutOthers((string)user["login"]!, Token(request)!);
             return Results.NoContent();
         }));
         api.MapPost("/logout", (HttpRequest request) => state.User(request, user =>
@@ -237,6 +238,15 @@ sealed class State(JsonObject data)
         var reply = new JsonObject { ["session_token"] = token, ["policy"] = user["policy"]!.DeepClone() };
         if (deviceToken is not null) reply["device_token"] = deviceToken;
         return Results.Json(reply);
+    }
+
+    /// <summary>After a password change: the login's other sessions end, and its device tokens go.</summary>
+    public void SignOutOthers(string login, string keep)
+    {
+        foreach (var (token, owner) in Sessions)
+            if (owner == login && token != keep) Sessions.TryRemove(token, out _);
+        foreach (var (token, owner) in _deviceTokens)
+            if (owner == login) _deviceTokens.TryRemove(token, out _);
     }
 
     /// <summary>A call that needs a live session.</summary>
