@@ -55,13 +55,13 @@ internal sealed class SupportDialog : FormDialog
         {
             _tickets = await _broker.SupportTicketsAsync();
             _loadError.Visibility = Visibility.Collapsed;
+            SupportBadge.Unread = _tickets.Count(t => t.Unread);
         }
         catch (BrokerException ex)
         {
             _loadError.Text = ex.Message;
             _loadError.Visibility = Visibility.Visible;
         }
-        SupportBadge.Unread = _tickets.Count(t => t.Unread);
         _open = _open is null ? null : _tickets.Find(t => t.Id == _open.Id);
         if (_open is null) ShowList(); else ShowTicket(_open);
     }
