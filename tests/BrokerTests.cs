@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using OtpNet;
@@ -155,9 +156,15 @@ public class BrokerTests(BrokerFixture fixture) : IClassFixture<BrokerFixture>
     public async Task LogoutEndsTheSession()
     {
         var broker = await SignedInAsync("anna", "anna-pass");
+        var token = (string)typeof(Broker).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(broker)!;
         await broker.LogoutAsync();
         // Без токена — как с чужим: брокер отвечает 401, и окно выходит.
         Assert.Equal(401, (await Assert.ThrowsAsync<BrokerException>(broker.MessagesAsync)).Status);
+        // И сам токен сервер больше не принимает: выход дошёл до брокера.
+        using var request = new HttpRequestMessage(HttpMethod.Get, fixture.Stub.Address + "/api/v1/messages");
+        request.Headers.Authorization = new("Bearer", token);
+        using var http = new HttpClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(request)).StatusCode);
     }
 
     [Fact]
