@@ -15,7 +15,8 @@ public class MonitorTests
         Assert.Equal(screen, MonitorChoice.Parse(screen.Stored));
         Assert.Equal("Dell U2720Q", MonitorChoice.Parse(screen.Stored).Name);
         Assert.Equal(MonitorChoice.All, MonitorChoice.Parse(MonitorChoice.All.Stored));
-        Assert.Equal(MonitorChoice.All, MonitorChoice.Parse(null));
+        // Без сохранённого выбора — прежнее поведение: один экран.
+        Assert.Equal(MonitorChoice.Primary, MonitorChoice.Parse(null));
         // Прежний формат: «one» — основной монитор, как и всё нераспознанное.
         Assert.Equal(MonitorChoice.Primary, MonitorChoice.Parse("one"));
         Assert.Equal(MonitorChoice.Primary, MonitorChoice.Parse("screen:"));

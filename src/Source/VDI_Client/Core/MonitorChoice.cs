@@ -63,10 +63,10 @@ public sealed class MonitorChoice : System.IEquatable<MonitorChoice>
     /// <summary>Reads a choice back from a tag's file.</summary>
     public static MonitorChoice Parse(string? stored)
     {
-        if (stored is null || stored == "all")
+        if (stored == "all")
             return All;
 
-        if (stored.StartsWith(ScreenPrefix, System.StringComparison.Ordinal))
+        if (stored?.StartsWith(ScreenPrefix, System.StringComparison.Ordinal) == true)
         {
             string rest = stored.Substring(ScreenPrefix.Length);
             int bar = rest.IndexOf('|');
