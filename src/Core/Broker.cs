@@ -57,7 +57,7 @@ public sealed class Broker : IDisposable
     private static readonly ConcurrentDictionary<string, HttpClient> Clients = new();
 
     private static HttpClient SharedClient(Uri url) =>
-        Clients.GetOrAdd(url.GetLeftPart(UriPartial.Authority), _ =>
+        Clients.GetOrAdd(url.AbsoluteUri, _ =>
         {
             var client = new HttpClient(new SocketsHttpHandler
             {
