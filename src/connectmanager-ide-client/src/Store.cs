@@ -80,6 +80,14 @@ public sealed class Store
             Servers.Add(server);
         }
 
+        // Its address changed to one that another entry has: that entry is this server now.
+        foreach (var same in Servers.FindAll(s => s != server &&
+                     string.Equals(s.Address, server.Address, StringComparison.OrdinalIgnoreCase)))
+        {
+            server.BrokerKey ??= same.BrokerKey;
+            Servers.Remove(same);
+        }
+
         if (replacing is not null && AutoServer == replacing)
         {
             AutoServer = server.Address;
