@@ -188,7 +188,7 @@ internal sealed class LoginDialog : FormDialog
             return;
         }
 
-        _password.Password = saved.Password;
+        _shown.Text = _password.Password = saved.Password;
         _helloKey = saved.TokenKey;
         _usedSaved = true;
         Submit();
