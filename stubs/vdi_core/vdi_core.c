@@ -1,6 +1,6 @@
 /*
  * Stand-in for vdi_core, the maker's native RDP core, which can't be had here.
- * It exports every function that src/Client/core/Native.cs imports, with the same
+ * It exports every function that src/Core/Native.cs imports, with the same
  * signatures. There is no RDP: a session "connects" on a thread of its own, reports
  * connected and logged in, and draws one solid-colour frame of the configured size.
  * The volumes are the folders named in the config's Drives spec; input calls do nothing.
