@@ -28,7 +28,7 @@ internal sealed class LoginDialog : FormDialog
     public LoginDialog(Core.Server server, Func<string, string, byte[]?, Task<string?>> signIn,
         Func<bool> rejected, Func<bool> updateRequired, Func<Window, Task> update,
         string? note = null, bool unlock = true)
-        : base("Вход на сервер", "\uE77B", "Введите данные вашей рабочей учётной записи.", "Войти", 448)
+        : base("Вход на сервер", Ui.Person, "Введите данные вашей рабочей учётной записи.", "Войти", 448)
     {
         _signIn = signIn;
         _rejected = rejected;
@@ -69,7 +69,7 @@ internal sealed class LoginDialog : FormDialog
         var eye = new Button
         {
             Style = (Style)Application.Current.FindResource("Link"),
-            Content = Ui.Glyph("\uE7B3", 14, "Muted"),
+            Content = Ui.Glyph(Ui.Eye, 14, "Muted"),
             ToolTip = "Показать пароль",
             Margin = new Thickness(0, 0, 4, 0),
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -107,7 +107,7 @@ internal sealed class LoginDialog : FormDialog
         // до того у пользователя нет ничего, что Windows могла бы отпереть.
         _hello = new Button
         {
-            Content = Ui.Label("Войти с Windows Hello", "\uE8D7", false, ""),
+            Content = Ui.Label("Войти с Windows Hello", Ui.Key, false, ""),
             Style = (Style)Application.Current.FindResource("Plain"),
             Visibility = Visibility.Collapsed
         };
@@ -117,7 +117,7 @@ internal sealed class LoginDialog : FormDialog
 
         _update = new Button
         {
-            Content = Ui.Label("Обновить", "\uE896", false, ""),
+            Content = Ui.Label("Обновить", Ui.Download, false, ""),
             Style = (Style)Application.Current.FindResource("Accent"),
             Visibility = Visibility.Collapsed
         };

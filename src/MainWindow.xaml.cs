@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         title.Margin = new Thickness(9, 0, 0, 0);
         title.VerticalAlignment = VerticalAlignment.Center;
         Brand.Children.Add(title);
-        HelpButton.Content = Ui.Label("Как подключиться", "\uE897", false, "");
+        HelpButton.Content = Ui.Label("Как подключиться", Ui.Help, false, "");
         Reachability.Changed += () => { if (_onWorkplaces) ShowWorkplaces(); else ShowServers(); };
         Loaded += (_, _) => OnLaunch();
 
@@ -113,13 +113,13 @@ public partial class MainWindow : Window
         Page.Children.Add(heading);
 
         var bar = ListBar("Сохранённые", _store.Servers.Count,
-            Ui.Button(Ui.Label("Добавить сервер", "\uE710", false), AddServer, false, false));
+            Ui.Button(Ui.Label("Добавить сервер", Ui.Add, false), AddServer, false, false));
         Page.Children.Add(bar);
 
         if (_store.Servers.Count == 0)
         {
             Page.Children.Add(Ui.Empty("Серверов пока нет", "Добавьте сервер — адрес выдаёт администратор.",
-                Ui.Button(Ui.Label("Добавить сервер", "\uE710", false), AddServer, true, false)));
+                Ui.Button(Ui.Label("Добавить сервер", Ui.Add, false), AddServer, true, false)));
             return;
         }
         var last = _store.LastServer;
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         {
             Style = (Style)FindResource("Link"), Margin = new Thickness(9, 0, 0, 0),
             Padding = new Thickness(10, 8, 10, 8),
-            ToolTip = "Ещё", Content = Ui.Glyph("\uE712", 14, "Ink"),
+            ToolTip = "Ещё", Content = Ui.Glyph(Ui.More, 14, "Ink"),
         };
         more.Click += (_, _) => ServerMenu(server, more).IsOpen = true;
         actions.Children.Add(more);
@@ -598,7 +598,7 @@ public partial class MainWindow : Window
             Page.Children.Add(banner);
         }
         Page.Children.Add(ListBar("Доступно вам", _resources.Count,
-            Ui.Button(Ui.Label("Обновить", "\uE72C", false), Refresh, false, false)));
+            Ui.Button(Ui.Label("Обновить", Ui.Refresh, false), Refresh, false, false)));
         var ordered = _store.Ordered(_resources).ToList();
         if (ordered.Count == 0)
             Page.Children.Add(Ui.Empty("Рабочие места пока не назначены", "Обратитесь к администратору — после назначения нажмите «Обновить».", null));
@@ -623,7 +623,7 @@ public partial class MainWindow : Window
     {
         var bar = new DockPanel();
         var links = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        links.Children.Add(Ui.Label(_login, "\uE77B", false, "Muted"));
+        links.Children.Add(Ui.Label(_login, Ui.Person, false, "Muted"));
         var support = Ui.Link(SupportBadge.Unread > 0 ? "Поддержка •" : "Поддержка", ShowSupport, "\uE8BD", 12,
             SupportBadge.Unread > 0 ? "Green" : "Muted");
         support.Margin = new Thickness(12, 0, 0, 0);
@@ -632,7 +632,7 @@ public partial class MainWindow : Window
         // Смена пароля — только если сервер её разрешает.
         if (_broker?.ChangePasswordAllowed == true)
         {
-            var change = Ui.Link("Сменить пароль", () => _ = AskPasswordChangeAsync(forced: false), "\uE72E", 12, "Muted");
+            var change = Ui.Link("Сменить пароль", () => _ = AskPasswordChangeAsync(forced: false), Ui.Lock, 12, "Muted");
             change.Margin = new Thickness(12, 0, 0, 0);
             links.Children.Add(change);
         }
@@ -677,7 +677,7 @@ public partial class MainWindow : Window
         header.Children.Add(role);
         if (r.CanPower)
         {
-            var restart = Ui.Link("Перезагрузить", () => Action("restart", r), "\uE777", 12, "Muted");
+            var restart = Ui.Link("Перезагрузить", () => Action("restart", r), Ui.Restart, 12, "Muted");
             restart.HorizontalAlignment = HorizontalAlignment.Right;
             restart.Margin = new Thickness(0, 2, -4, 0);
             // По Tag кнопка находит, идёт ли действие на этом рабочем месте.
@@ -692,12 +692,12 @@ public partial class MainWindow : Window
         card.Children.Add(new ContentControl
         {
             HorizontalAlignment = HorizontalAlignment.Left,
-            Content = Ui.IconBox(Ui.Glyph(r.IsPool ? "\uE8A9" : "\uE7F4", 20, "Green").Centered(), true, 44)
+            Content = Ui.IconBox(Ui.Glyph(r.IsPool ? "\uE8A9" : Ui.Monitor, 20, "Green").Centered(), true, 44)
         });
         var name = Ui.Text(r.Name + (_store.Favorites.Contains(r.Id) ? "  ★" : ""), 18, "Ink", FontWeights.SemiBold);
-        var details = Ui.Label(Summary(r), "\uE7F4", false, "Muted");
+        var details = Ui.Label(Summary(r), Ui.Monitor, false, "Muted");
         details.Margin = new Thickness(0, 20, 0, wide ? 0 : 20);
-        var settings = Ui.Link("Настройки", () => OpenSettings(r), "\uE713", 13, "Muted");
+        var settings = Ui.Link("Настройки", () => OpenSettings(r), Ui.Settings, 13, "Muted");
         var connect = Ui.Button(Ui.Label("Подключиться", null, true), () => Connect(r), false, true);
         FrameworkElement body;
         if (wide)
@@ -943,7 +943,7 @@ public partial class MainWindow : Window
     private void PaintRestart(Button button)
     {
         _powerBusy.TryGetValue((string)button.Tag, out var busy);
-        button.Content = Ui.Label(busy == "restart" ? "Перезагружаю…" : "Перезагрузить", "\uE777", false);
+        button.Content = Ui.Label(busy == "restart" ? "Перезагружаю…" : "Перезагрузить", Ui.Restart, false);
         button.IsEnabled = busy is null;
         button.Opacity = busy is null ? 1 : 0.6;
     }

@@ -8,7 +8,7 @@ namespace VdiClient;
 internal sealed class MessagesDialog : FormDialog
 {
     public MessagesDialog(string serverName, IReadOnlyList<ServerMessage> messages)
-        : base("Сообщения сервера", "\uE787", null, "Понятно", 520)
+        : base("Сообщения сервера", Ui.Calendar, null, "Понятно", 520)
     {
         var list = Ui.MessagesList(serverName, messages);
         list.Margin = new Thickness(0, 20, 0, 0);

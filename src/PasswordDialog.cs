@@ -15,7 +15,7 @@ internal sealed class PasswordDialog : FormDialog
     readonly TextBlock _repeatMessage;
 
     public PasswordDialog(bool forced, Func<string, string, Task<string?>> change)
-        : base("Сменить пароль", "\uE72E",
+        : base("Сменить пароль", Ui.Lock,
             forced ? "Администратор выдал временный пароль. Придумайте свой — он будет известен только вам."
                 : "Для смены нужен текущий пароль.", "Сменить пароль", 448)
     {

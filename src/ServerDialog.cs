@@ -15,7 +15,7 @@ internal sealed class ServerDialog : FormDialog
     public Server Result { get; private set; } = new();
 
     public ServerDialog(Server? server)
-        : base(server is null ? "Добавить сервер" : "Изменить сервер", "\uE710",
+        : base(server is null ? "Добавить сервер" : "Изменить сервер", Ui.Add,
             server is null ? "Адрес выдаёт администратор." : null, "Сохранить", 448)
     {
         _server = server;

@@ -60,7 +60,7 @@ internal sealed class UrgentBubble : Border
             BorderThickness = new Thickness(1, 0, 1, 1);
             CornerRadius = new CornerRadius(0, 0, 12, 12);
             var row = new StackPanel { Orientation = Orientation.Horizontal };
-            row.Children.Add(Ui.Glyph(warning ? "\uE7BA" : "\uE946", 13, warning ? "NoticeIcon" : "Green")
+            row.Children.Add(Ui.Glyph(warning ? Ui.Warning : Ui.Info, 13, warning ? "NoticeIcon" : "Green")
                 .With(g => g.Margin = new Thickness(0, 0, 7, 0)));
             row.Children.Add(new TextBlock
             {

@@ -238,7 +238,7 @@ internal sealed class SecondFactorDialog : FormDialog {
         });
 
         var note = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
-        var bulb = Ui.Glyph("\uE7BA", 13, "NoticeIcon");
+        var bulb = Ui.Glyph(Ui.Warning, 13, "NoticeIcon");
         bulb.VerticalAlignment = VerticalAlignment.Top;
         bulb.Margin = new Thickness(0, 1, 8, 0);
         DockPanel.SetDock(bulb, Dock.Left);

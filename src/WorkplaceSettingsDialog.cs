@@ -22,7 +22,7 @@ internal sealed class WorkplaceSettingsDialog : FormDialog
     // Варианты подключения к экрану: «Все» и сами экраны в текущей геометрии.
     private List<MonitorChoice.Option> _monitorOptions = new();
 
-    public WorkplaceSettingsDialog(Resource resource) : base("Настройки подключения", "\uE713",
+    public WorkplaceSettingsDialog(Resource resource) : base("Настройки подключения", Ui.Settings,
         $"{resource.Name} · применяется при следующем подключении.", "Сохранить", 560)
     {
         _resource = resource;
