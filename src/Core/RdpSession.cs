@@ -248,8 +248,8 @@ public sealed class RdpSession : IDisposable
     {
         PointerImage? image = kind switch
         {
-            1 => PointerImage.Hidden,
-            2 when width > 0 && height > 0 => new PointerImage(new ReadOnlySpan<byte>(rgba, width * height * 4).ToArray(), width, height, hx, hy),
+            Native.PointerHidden => PointerImage.Hidden,
+            Native.PointerBitmap when width > 0 && height > 0 => new PointerImage(new ReadOnlySpan<byte>(rgba, width * height * 4).ToArray(), width, height, hx, hy),
             _ => null,
         };
         From(ctx).PointerChanged?.Invoke(image);
@@ -264,13 +264,13 @@ public sealed class RdpSession : IDisposable
         string? message = Marshal.PtrToStringUTF8((nint)text);
         switch (kind)
         {
-            case 1: session.Connected?.Invoke(); break;
-            case 2: session.LoggedIn?.Invoke(); break;
+            case Native.EventConnected: session.Connected?.Invoke(); break;
+            case Native.EventLoginComplete: session.LoggedIn?.Invoke(); break;
             // пустая причина или отключение пользователем — null, иначе уведомление с префиксом Notice
-            case 3 when session.Ended is not null: session.Ended(message is null or "" or "user initiated disconnect" ? null : Notice + message); break;
-            case 4: session.Ended?.Invoke(string.IsNullOrEmpty(message) ? "сеанс прерван" : message); break;
+            case Native.EventTerminated when session.Ended is not null: session.Ended(message is null or "" or "user initiated disconnect" ? null : Notice + message); break;
+            case Native.EventFailed: session.Ended?.Invoke(string.IsNullOrEmpty(message) ? "сеанс прерван" : message); break;
             // JSON {"files":[...]} — список файлов из удалённого буфера обмена
-            case 6 when message is not null:
+            case Native.EventClipboardFiles when message is not null:
                 try
                 {
                     using var json = JsonDocument.Parse(message);
@@ -281,7 +281,7 @@ public sealed class RdpSession : IDisposable
                 catch (Exception ex) { Log.Info($"буфер: список файлов не разобран: {ex.Message}"); }
                 break;
             // JSON {"done","total","name"} — ход копирования файлов; {"error"} — ошибка копирования
-            case 7 when message is not null:
+            case Native.EventClipboardProgress when message is not null:
                 try
                 {
                     using var json = JsonDocument.Parse(message);
