@@ -83,8 +83,7 @@ public static class Updater
     /// </summary>
     public static Task<UpdateOffer?> CheckAsync()
     {
-        var running = _running;
-        return running is { IsCompleted: false } ? _running! : _running = RunCheck();
+        return _running is { IsCompleted: false } ? _running : _running = RunCheck();
     }
 
     private static async Task<UpdateOffer?> RunCheck()
@@ -98,13 +97,13 @@ public static class Updater
         {
             var root = ManifestBase(site);
             var http = Broker.ClientFor(root);
-            var manifest = await GetAsync(http, new Uri(root, "update.json"), 64 * 1024);
-            var sign = await GetAsync(http, new Uri(root, "update.json.sig"), 1024);
+            var manifest = await GetAsync(http, new Uri(root, "update.json"), UpdateManifest.MaxManifestBytes);
+            var sign = await GetAsync(http, new Uri(root, "update.json.sig"), UpdateManifest.MaxSignatureBytes);
             var offer = UpdateManifest.Parse(manifest, System.Text.Encoding.ASCII.GetString(sign),
                 PublicKey, OwnBuild,
                 (key, data, signature) => Native.VerifyEd25519(key, data, (nuint)data.Length, signature),
-                out var rejected, out var detail);
-            if (rejected)
+                out var signed, out var detail);
+            if (signed)
             {
                 Offer = offer;
                 _offerBase = offer == null ? null : root;
