@@ -760,9 +760,9 @@ public partial class MainWindow : Window
         menu.Opened += (_, _) =>
         {
             // Пока на этом месте идёт действие, другие действия недоступны.
-            var busy = !_powerBusy.ContainsKey(r.Id);
-            logoff.IsEnabled = busy;
-            reboot.IsEnabled = reset.IsEnabled = r.CanPower && busy;
+            var free = !_powerBusy.ContainsKey(r.Id);
+            logoff.IsEnabled = free;
+            reboot.IsEnabled = reset.IsEnabled = r.CanPower && free;
         };
         menu.Items.Add(logoff);
         menu.Items.Add(reboot);
@@ -922,8 +922,7 @@ public partial class MainWindow : Window
         RepaintRestart(r.Id);
         try
         {
-            var name = r.Name;
-            Alert(name, await _broker.ActionAsync(action, r.Id));
+            Alert(r.Name, await _broker.ActionAsync(action, r.Id));
         }
         catch (BrokerException ex)
         {
