@@ -102,17 +102,16 @@ internal sealed class SecondFactorDialog : FormDialog {
         if (challenge.Enroll)
             Fields.Children.Add(Enrollment(challenge));
 
-        var code = new TextBox {
+        _code = new TextBox {
             FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 22,
             FontWeight = FontWeights.SemiBold, TextAlignment = TextAlignment.Center,
             MaxLength = 6, Padding = new Thickness(8, 6, 8, 6),
         };
-        _code = code;
         // Input method editors are turned off for the code box, so digits are typed directly.
         InputMethod.SetIsInputMethodEnabled(_code, false);
         // The grouped 123 456 example occupies the code box until the first keystroke.
         var hint = new TextBlock {
-            Text = "123 456", FontFamily = code.FontFamily, FontSize = 22, Foreground = Ui.B("Muted"),
+            Text = "123 456", FontFamily = _code.FontFamily, FontSize = 22, Foreground = Ui.B("Muted"),
             Opacity = 0.6, HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false,
         };
@@ -218,8 +217,7 @@ internal sealed class SecondFactorDialog : FormDialog {
         steps.Children.Add(manual);
 
         var keyStrip = new DockPanel();
-        Button? copy = null;
-        copy = Ui.Link("Скопировать", () => { });
+        var copy = Ui.Link("Скопировать", () => { });
         copy.Click += (_, _) => Copy(copy);
         copy.VerticalAlignment = VerticalAlignment.Center;
         copy.Margin = new Thickness(12, 0, 0, 0);
